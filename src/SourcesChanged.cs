@@ -1,0 +1,6 @@
+namespace BelbeRix {
+    /**
+     * Hook when the sources for your service change.
+     */
+    public delegate void SourcesChanged();
+}
