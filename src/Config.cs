@@ -146,8 +146,7 @@ namespace BelbeRix {
          */
         public void Delete(string key) {
             var setting = new SettingElement(key, SettingsSerializeAs.String);
-            setting.Value = null;
-            config.Settings.Add(setting);
+            config.Settings.Remove(setting);
         }
 
         /**

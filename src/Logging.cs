@@ -28,6 +28,7 @@ namespace BelbeRix {
             // The appender is added to root on every call, so calling initialize twice writes each
             // message twice.
             logger.Root.AddAppender(roller);
+            logger.Configured = true;
         }
     }
 }

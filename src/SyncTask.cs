@@ -688,14 +688,14 @@ namespace BelbeRix
             runner.StartTimeOverride = startTimeOverride;
             runner.EndTimeOverride = endTimeOverride;
 
-            // NONE means both sources and destinations. Each Get task must come before its Sync
+            // ALL means both sources and destinations. Each Get task must come before its Sync
             // task, because the Sync task reads the list that the Get task stores on the runner.
-            if (scope == NotificationScope.NONE || scope == NotificationScope.SOURCES)
+            if (scope == NotificationScope.ALL || scope == NotificationScope.SOURCES)
             {
                 runner.Tasks.Add(new GetSources());
                 runner.Tasks.Add(new SyncSources());
             }
-            if (scope == NotificationScope.NONE || scope == NotificationScope.DESTINATIONS)
+            if (scope == NotificationScope.ALL || scope == NotificationScope.DESTINATIONS)
             {
                 runner.Tasks.Add(new GetDestinations());
                 runner.Tasks.Add(new SyncDestinations());
