@@ -116,5 +116,11 @@ namespace BelbeRix.Tests {
             Assert.Equal(2, api.GetSources("Garmin").Count);
             Assert.Equal(stand.Server.AccessToken, changed.AccessToken);
         }
+
+        [Fact]
+        public void WithoutAHandlerTheNewTokenIsSavedWithConfig() {
+            stand.Api().GetSources("Garmin");
+            Assert.Equal(stand.Server.AccessToken, new Config().Get("AccessToken", null));
+        }
     }
 }
