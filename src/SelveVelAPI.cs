@@ -9,6 +9,10 @@ namespace BelbeRix {
      * Client of the SelveVel web service. Each call carries the access token as a bearer token and
      * sends its body as gzip-compressed JSON. A call answered 401 refreshes the token once and is
      * sent again.
+     *
+     * Paths are escaped with Uri.EscapeDataString rather than WebServiceQuery.urlEncode: on Mono,
+     * System.Web's first use swaps in its own configuration system, after which Config's
+     * protection provider is looked up in machine.config alone.
      */
     public class SelveVelAPI : RefreshToken {
         private static readonly ILog log = LogManager.GetLogger(typeof(SelveVelAPI));
@@ -28,11 +32,6 @@ namespace BelbeRix {
          * @param baseUrl the service's address, such as "http://127.0.0.1:8080"
          * @param token the tokens that the sign-in gave, or that Config kept
          * @param config where a new token is saved
-         */
-        /*
-         * Paths are escaped with Uri.EscapeDataString rather than WebServiceQuery.urlEncode: on
-         * Mono, System.Web's first use swaps in its own configuration system, after which Config's
-         * protection provider is looked up in machine.config alone.
          */
         public SelveVelAPI(string baseUrl, ClientToken token, Config config) {
             this.baseUrl = baseUrl.TrimEnd('/');
