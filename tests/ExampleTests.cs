@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -18,12 +16,7 @@ namespace BelbeRix.Tests {
             Directory.CreateDirectory(folder);
             File.WriteAllText(file, "run");
             File.WriteAllText(Path.Combine(folder, "upload-queue.json"), new JObject { ["queue"] = new JArray(file) }.ToString());
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint) probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            var start = new ProcessStartInfo("bash", "examples/run.sh \"" + folder + "\" " + port) {
+            var start = new ProcessStartInfo("bash", "examples/run.sh \"" + folder + "\" " + Stand.FreePort()) {
                 WorkingDirectory = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..")),
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,

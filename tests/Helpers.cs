@@ -21,12 +21,17 @@ namespace BelbeRix.Tests {
         public readonly string Url;
 
         public Stand() {
+            var port = FreePort();
+            Url = "http://127.0.0.1:" + port;
+            Server = new SelveVelServer("127.0.0.1:" + port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selvevel-data.json"), Refresh);
+        }
+
+        public static int FreePort() {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint) probe.LocalEndpoint).Port;
             probe.Stop();
-            Url = "http://127.0.0.1:" + port;
-            Server = new SelveVelServer("127.0.0.1:" + port, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "selvevel-data.json"), Refresh);
+            return port;
         }
 
         public SelveVelAPI Api() {
