@@ -101,6 +101,9 @@ namespace BelbeRix
                             remoteSync.writeItem(syncItem);
                             remoteSync.GetAPI().StoreSyncItem(destinationTask, item, endTime,
                                 remoteSync.GetUpdateGPS(), remoteSync.GetUpdateSteps());
+                            // Report calls FinishSync only when this count is above zero, so only
+                            // items that were written and recorded count.
+                            runner.uploads++;
                         }
                         catch (Exception e)
                         {
@@ -116,9 +119,6 @@ namespace BelbeRix
 
                             log.Error("Could not write: " + syncItem, e);
                         }
-
-                        // Report calls FinishSync only when this count is above zero.
-                        runner.uploads++;
                     }
                     i++;
                 }
@@ -570,8 +570,8 @@ namespace BelbeRix
         }
 
         /// <summary>
-        /// Mirrors toggleReadButton for SyncDestinationTask. A failed lookup here is logged and
-        /// treated as "none found", so a checked box then leads to a new destination being created.
+        /// Mirrors toggleReadButton for SyncDestinationTask. A failed lookup here is logged, shown
+        /// on the box and unchecks it, so no second destination is created.
         /// </summary>
         public void toggleWriteButton(RemoteSyncUIAdapter checkbox, TaskType type)
         {
@@ -584,7 +584,9 @@ namespace BelbeRix
             catch (Exception e)
             {
                 log.Error("Failed to get destinations", e);
-                destinationTasks = new List<DestinationTask>();
+                checkbox.setError(api.GetError(e));
+                checkbox.setChecked(false);
+                return;
             }
             foreach (DestinationTask source in destinationTasks)
             {

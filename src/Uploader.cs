@@ -86,14 +86,19 @@ namespace BelbeRix {
                             if (uploadedFile != null && id != null) {
                                 uploadedFile(file, id);
                             }
-                        } catch (Exception) {
+                        } catch (Exception e) {
+							// The file stays queued for the next look, 5 minutes on, and is not
+							// moved to completed.
+							log.Warn("Failed uploading " + file + "; sleeping for 5 minutes", e);
 							queue.pushToBack(file);
+							Thread.Sleep(300000);
+							continue;
 						}
 					} else {
                         log.Info("Not processing file because it no longer exists: " + file);
                     }
-					// This runs for every outcome: success, a missing file and a caught failure.
-					// Each path is moved to completed.
+					// This runs after a success or a missing file. Each such path is moved to
+					// completed.
 					queue.removeFileFromQueue(file);
 				} catch (Exception e) {
 					log.Warn("Unknown exception uploading file", e);
@@ -103,9 +108,9 @@ namespace BelbeRix {
 
 		/// <summary>
 		/// Posts the file as multipart form data. It returns the server's id, or null if the JSON
-		/// reply has an "error" key.
+		/// reply has an "error" key. A 401 refreshes the token and sends the file once more.
 		/// </summary>
-		private String sendFile(String filename) {
+		private String sendFile(String filename, bool refreshed = false) {
 		    try
 		    {
 		        WebServiceFormData data = new WebServiceFormData();
@@ -128,17 +133,18 @@ namespace BelbeRix {
 		    }
 		    catch (WebServiceQueryException e)
 		    {
-		        if (e.getResponseCode() == 401)
+		        if (e.getResponseCode() == 401 && !refreshed)
 		        {
                     //request a new token and try that
                     log.Info("Refreshing token");
-                    // On a 401, the token is refreshed and the upload is sent again with the new
-                    // token.
+                    // On a first 401, the token is refreshed and the upload is sent again with
+                    // the new token.
                     this.clientToken = refreshToken.refresh(clientToken);
-		            return sendFile(filename);
+		            return sendFile(filename, true);
 		        }
 
-		        // Any other web failure is passed up to the upload loop.
+		        // Any other web failure, and a 401 after the refresh, is passed up to the upload
+		        // loop.
 		        throw;
 		    }
 		}

@@ -71,6 +71,7 @@ namespace BelbeRix.Tests {
         public readonly List<SyncItem> Written = new List<SyncItem>();
         public readonly List<string> SourcesRead = new List<string>();
         public int Ended;
+        public bool Fails;
 
         public RemoteSync createSync(SelveVelAPI api, TaskType taskType) { return new Sync(api, this); }
         public bool isBusy() { return false; }
@@ -82,7 +83,10 @@ namespace BelbeRix.Tests {
 
             public Sync(SelveVelAPI api, Device device) : base(api, false, true, true) { this.device = device; }
 
-            public override void writeItem(SyncItem item) { device.Written.Add(item); }
+            public override void writeItem(SyncItem item) {
+                if (device.Fails) throw new IOException("The device is full");
+                device.Written.Add(item);
+            }
 
             public override void SyncSource(string id, string name, DateTime syncFromDate, SyncRunner runner, long start, long end) {
                 device.SourcesRead.Add(id);

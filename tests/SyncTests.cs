@@ -95,6 +95,13 @@ namespace BelbeRix.Tests {
         }
 
         [Fact]
+        public void DoSyncSyncCountsNoUploadWhenTheDeviceFailsToWrite() {
+            sync("Garmin").doSyncSync(new Device { Fails = true }, NotificationScope.ALL);
+
+            Assert.Equal(0, stand.Server.FinishedSyncs);
+        }
+
+        [Fact]
         public void DoSyncSyncStopsWhenTheServerRefusesTheSources() {
             var device = new Device();
             sync("Unknown").doSyncSync(device, NotificationScope.ALL);

@@ -55,6 +55,33 @@ namespace BelbeRix.Tests {
             Assert.Equal(0, restarted.queueLength());
         }
 
+        /// <summary>
+        /// Hands back the token that it is given, as when the server has revoked the sign-in.
+        /// </summary>
+        private class Revoked : RefreshToken {
+            public int Calls;
+
+            public ClientToken refresh(ClientToken token) {
+                Calls++;
+                return token;
+            }
+        }
+
+        [Fact]
+        public void AFailedUploadRefreshesOnceAndStaysQueued() {
+            var file = Path.Combine(folder, "run.fit");
+            File.WriteAllText(file, "run");
+            File.WriteAllText(queueFile, new JObject { ["queue"] = new JArray(file) }.ToString());
+            var revoked = new Revoked();
+            new Uploader(stand.Api(), queueFile, Stand.Stale(), revoked, stand.Url, extensions);
+
+            waitFor(() => revoked.Calls > 0);
+            Thread.Sleep(2000);
+            Assert.Equal(1, revoked.Calls);
+            Assert.Equal(new[] { file }, queued());
+            Assert.Empty(queued("completed"));
+        }
+
         [Fact]
         public void FileWatcherQueuesMatchingFilesAndNewWrites() {
             foreach (var name in new[] { "a.fit", "a.tcx", "sub/b.tcx", "c.txt" }) {
