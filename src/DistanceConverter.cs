@@ -35,11 +35,11 @@ namespace BelbeRix {
         /// <summary>
         /// Convert kilometers to miles
         /// </summary>
-        /// <param name="meters">Distance in kilometer</param>
+        /// <param name="kilometers">Distance in kilometer</param>
         /// <returns>Distance In miles</returns>
-        public static double ConvertKilometersToMiles(double meters) {
+        public static double ConvertKilometersToMiles(double kilometers) {
             // Example: 100 gives 62.1371192 miles.
-            return meters * 0.621371192;
+            return kilometers * 0.621371192;
         }
         /// <summary>
         /// Convert yard to meters

@@ -77,27 +77,27 @@ namespace BelbeRix {
 
         // Define the event handlers.
         private void OnChanged(object source, FileSystemEventArgs e) {
-            var s = e.FullPath.ToString(Thread.CurrentThread.CurrentCulture);
+            var path = e.FullPath.ToString(Thread.CurrentThread.CurrentCulture);
             // After stop, events are ignored, but the watcher keeps running until Dispose.
             if (!running) {
                 return;
             }
 
-            if (s.LastIndexOf(".") == -1) {
-                log.Debug("Skipping " + s + " as it has no extension");
+            if (path.LastIndexOf(".") == -1) {
+                log.Debug("Skipping " + path + " as it has no extension");
                 return;
             }
 
             // The extension is the text after the last dot, lower-cased. Example:
             // "C:\data\run.FIT" gives "fit".
-            var ext = s.ToLower().Substring(s.LastIndexOf(".") + 1);
+            var ext = path.ToLower().Substring(path.LastIndexOf(".") + 1);
             if (extensions.Contains(ext)) {
-                log.Debug("Adding " + s + " to the queue");
+                log.Debug("Adding " + path + " to the queue");
                 // One write can raise several Changed events, so the same file may be enqueued
                 // more than once.
-                uploader.enqueue(s);
+                uploader.enqueue(path);
             } else {
-                log.Debug("Skipping " + s + " as it doesn't match a known extension: " + ext);
+                log.Debug("Skipping " + path + " as it doesn't match a known extension: " + ext);
             }
         }
 

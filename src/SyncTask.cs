@@ -23,7 +23,7 @@ namespace BelbeRix
         /// Running position shown in the progress log. It starts at the value passed in, so the
         /// batches of one transfer count on from each other.
         /// </summary>
-        private int i;
+        private int position;
         private readonly int total;
         /// <summary>
         /// Set to false only when the writer reports "IDeviceManager is null". Run returns it, so
@@ -31,13 +31,13 @@ namespace BelbeRix
         /// </summary>
         private bool shouldContinue = true;
 
-        public WriteItems(RemoteSync remoteSync, DateTime endTime, string destinationTask, List<SourceId> items, int i, int total)
+        public WriteItems(RemoteSync remoteSync, DateTime endTime, string destinationTask, List<SourceId> items, int position, int total)
         {
             this.remoteSync = remoteSync;
             this.endTime = endTime;
             this.destinationTask = destinationTask;
             this.items = items;
-            this.i = i;
+            this.position = position;
             this.total = total;
         }
 
@@ -52,7 +52,7 @@ namespace BelbeRix
             // one item skips that item and does not end the batch.
             foreach (SourceId item in items)
             {
-                log.Info("Importing " + i + " of " + total + " items.");
+                log.Info("Importing " + position + " of " + total + " items.");
                 SyncItem syncItem;
                 try
                 {
@@ -120,7 +120,7 @@ namespace BelbeRix
                             log.Error("Could not write: " + syncItem, e);
                         }
                     }
-                    i++;
+                    position++;
                 }
             }
 
@@ -588,12 +588,12 @@ namespace BelbeRix
                 checkbox.setChecked(false);
                 return;
             }
-            foreach (DestinationTask source in destinationTasks)
+            foreach (DestinationTask destination in destinationTasks)
             {
                 // is a sync destination task?
-                if (source is SyncDestinationTask)
+                if (destination is SyncDestinationTask)
                 {
-                    SyncDestinationTask sd = source as SyncDestinationTask;
+                    SyncDestinationTask sd = destination as SyncDestinationTask;
                     if (sd.ProviderType == providerType && type == (TaskTypeHelper.convert(sd.TaskType)))
                     {
                         if (sd.Enabled != checkbox.isChecked())
@@ -616,9 +616,9 @@ namespace BelbeRix
                             checkbox.onCheckUpdated();
                         }
                         
-                        // Looked up by source.Id. This is the same object as sd, just before the
-                        // cast.
-                        DestinationTask updatedDestination = api.GetDestination(source.Id);
+                        // Looked up by destination.Id. This is the same object as sd, just before
+                        // the cast.
+                        DestinationTask updatedDestination = api.GetDestination(destination.Id);
                         checkbox.setChecked(updatedDestination.Enabled);
                         return;
                     }

@@ -39,7 +39,7 @@ namespace BelbeRix
         /// Returns the extension's position in the extensions list, compared in lower case, or -1
         /// if the extension is not listed. A lower index means a more preferred format.
         /// </summary>
-        private int prefixMatch(String file) {
+        private int extensionPreference(String file) {
             String extension = file.Substring(file.LastIndexOf(".") + 1);
             int fileType = this.extensions.IndexOf(extension.ToLower());
 
@@ -72,10 +72,10 @@ namespace BelbeRix
                 this.queue.queue.Add(file);
                 bool validfile = true;
                 if (conflict_files.Count > 0) {
-                    int fileMatch = prefixMatch(file);
+                    int fileMatch = extensionPreference(file);
                     
                     foreach (String fileConflict in conflict_files) {
-                        int fileConflictMatch = prefixMatch(fileConflict);
+                        int fileConflictMatch = extensionPreference(fileConflict);
                         // Lower index wins. A tie keeps the file that was already queued. For
                         // example, with extensions [fit, tcx], adding "a.tcx" (index 1) while
                         // "a.fit" (index 0) is queued drops "a.tcx".

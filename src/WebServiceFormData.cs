@@ -23,7 +23,7 @@ namespace BelbeRix {
         /// </summary>
         private const string separator = "\r\n";
         private readonly string boundary;
-        private readonly MemoryStream baos = new MemoryStream();
+        private readonly MemoryStream body = new MemoryStream();
         private bool isFinished;
 
         public WebServiceFormData() {
@@ -61,7 +61,7 @@ namespace BelbeRix {
         protected void appendStringBuilder(StringBuilder form) {
             // Text is written as UTF-8, matching the charset in the content type header.
             var data = utils.GetBytes(form.ToString());
-            baos.Write(data, 0, data.Length);
+            body.Write(data, 0, data.Length);
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace BelbeRix {
             // The headers and blank line go out first, then the raw bytes, then the closing CRLF.
             form.Append(separator);
             appendStringBuilder(form);
-            baos.Write(data, 0, data.Length);
+            body.Write(data, 0, data.Length);
             form = new StringBuilder();
             form.Append(separator);
             appendStringBuilder(form);
@@ -121,7 +121,7 @@ namespace BelbeRix {
         /// </summary>
         public byte[] toByteArray() {
             finish();
-            return baos.ToArray();
+            return body.ToArray();
         }
 
         public string sendRequest(string requestUrl,
@@ -131,7 +131,7 @@ namespace BelbeRix {
         }
 
         public void Dispose() {
-            baos.Dispose();
+            body.Dispose();
         }
     }
 }

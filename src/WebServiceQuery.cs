@@ -332,12 +332,12 @@ namespace BelbeRix {
                 return null;
             }
 
-            string mystr = System.Web.HttpUtility.UrlEncode(code);
-            if (mystr == null) {
+            string encoded = System.Web.HttpUtility.UrlEncode(code);
+            if (encoded == null) {
                 return null;
             }
 
-            return mystr.Replace("+", "%20");
+            return encoded.Replace("+", "%20");
         }
     }
 }
