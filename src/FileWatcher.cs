@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using log4net;
 
 namespace BelbeRix {
@@ -77,7 +76,7 @@ namespace BelbeRix {
 
         // Define the event handlers.
         private void OnChanged(object source, FileSystemEventArgs e) {
-            var path = e.FullPath.ToString(Thread.CurrentThread.CurrentCulture);
+            var path = e.FullPath;
             // After stop, events are ignored, but the watcher keeps running until Dispose.
             if (!running) {
                 return;

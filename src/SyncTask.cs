@@ -92,33 +92,31 @@ namespace BelbeRix
                     log.Error("Error reading: task: " + item.SourceDataId + ", id: " + item.ItemId);
                 else
                 {
+                    try
                     {
-                        try
+                        // The item is written before StoreSyncItem records it against the
+                        // destination task. If the write throws, nothing is recorded for that
+                        // item.
+                        remoteSync.writeItem(syncItem);
+                        remoteSync.GetAPI().StoreSyncItem(destinationTask, item, endTime,
+                            remoteSync.GetUpdateGPS(), remoteSync.GetUpdateSteps());
+                        // Report calls FinishSync only when this count is above zero, so only
+                        // items that were written and recorded count.
+                        runner.uploads++;
+                    }
+                    catch (Exception e)
+                    {
+                        // This is matched on the exact message text. If the message wording
+                        // changes, this check no longer stops the sync.
+                        if (e.Message.Equals("IDeviceManager is null"))
                         {
-                            // The item is written before StoreSyncItem records it against the
-                            // destination task. If the write throws, nothing is recorded for that
-                            // item.
-                            remoteSync.writeItem(syncItem);
-                            remoteSync.GetAPI().StoreSyncItem(destinationTask, item, endTime,
-                                remoteSync.GetUpdateGPS(), remoteSync.GetUpdateSteps());
-                            // Report calls FinishSync only when this count is above zero, so only
-                            // items that were written and recorded count.
-                            runner.uploads++;
+                            shouldContinue = false;
+                            // Leaves the foreach entirely, so the items after this one in the
+                            // batch are not attempted.
+                            break;
                         }
-                        catch (Exception e)
-                        {
-                            // This is matched on the exact message text. If the message wording
-                            // changes, this check no longer stops the sync.
-                            if (e.Message.Equals("IDeviceManager is null"))
-                            {
-                                shouldContinue = false;
-                                // Leaves the foreach entirely, so the items after this one in the
-                                // batch are not attempted.
-                                break;
-                            }
 
-                            log.Error("Could not write: " + syncItem, e);
-                        }
+                        log.Error("Could not write: " + syncItem, e);
                     }
                     position++;
                 }
@@ -282,7 +280,7 @@ namespace BelbeRix
 
             // The server calls run off the UI thread. Every change to the adapters goes back
             // through RunOnUiThread.
-            Thread thr = new Thread(new ThreadStart(() =>
+            Thread thr = new Thread(() =>
             {
                 log.Info("Loading SelveVel Sources...");
                 List<SourceData> sources;
@@ -414,7 +412,7 @@ namespace BelbeRix
                     }
                     if (weight != null)
                     {
-                        weight.setChecked((weightChecked));
+                        weight.setChecked(weightChecked);
                         weight.setEnabled(true);
                     }
                     if (glucose != null)
@@ -429,7 +427,7 @@ namespace BelbeRix
                     }
                     if (nutrition != null)
                     {
-                        nutrition.setChecked((nutritionChecked));
+                        nutrition.setChecked(nutritionChecked);
                         nutrition.setEnabled(true);
                     }
                     if (sleep != null)
@@ -454,7 +452,7 @@ namespace BelbeRix
                     }
                     if (weightWrite != null)
                     {
-                        weightWrite.setChecked((weightWriterChecked));
+                        weightWrite.setChecked(weightWriterChecked);
                         weightWrite.setEnabled(true);
                     }
                     if (glucoseWrite != null)
@@ -469,7 +467,7 @@ namespace BelbeRix
                     }
                     if (nutritionWrite != null)
                     {
-                        nutritionWrite.setChecked((nutritionWriterChecked));
+                        nutritionWrite.setChecked(nutritionWriterChecked);
                         nutritionWrite.setEnabled(true);
                     }
                     if (sleepWrite != null)
@@ -496,7 +494,7 @@ namespace BelbeRix
                     
                     log.Info("Ready");
                 });
-            }));
+            });
             thr.Start();
         }
 
@@ -513,7 +511,7 @@ namespace BelbeRix
             List<SourceData> sources = api.GetSources(providerType, type);
             foreach (SourceData source in sources)
             {
-                if (source.ProviderType == providerType && type == (TaskTypeHelper.convert(source.TaskType)))
+                if (source.ProviderType == providerType && type == TaskTypeHelper.convert(source.TaskType))
                 {
                     // The server is updated only when its state differs from the checkbox.
                     if (source.Enabled != checkbox.isChecked())
@@ -594,7 +592,7 @@ namespace BelbeRix
                 if (destination is SyncDestinationTask)
                 {
                     SyncDestinationTask sd = destination as SyncDestinationTask;
-                    if (sd.ProviderType == providerType && type == (TaskTypeHelper.convert(sd.TaskType)))
+                    if (sd.ProviderType == providerType && type == TaskTypeHelper.convert(sd.TaskType))
                     {
                         if (sd.Enabled != checkbox.isChecked())
                         {
@@ -659,7 +657,7 @@ namespace BelbeRix
             // startBusy is called on the caller's thread. endBusy is called by the runner on the
             // worker thread when the work finishes.
             syncUI.startBusy();
-            Thread thr = new Thread(new ThreadStart(() =>
+            Thread thr = new Thread(() =>
 		    {
 		        try
 		        {
@@ -672,7 +670,7 @@ namespace BelbeRix
 		            //this should never happen, but just in case add a final check here.
 		            log.Error("An unknown error occurred while synchronizing. Please try again.", e);
 		        }
-	        }));
+	        });
 	        thr.Start();
 	    }
 

@@ -27,7 +27,7 @@ namespace BelbeRix {
 			this.clientToken = clientToken;
 			this.baseUrl = baseUrl;
 			this.refreshToken = refreshToken;
-			Thread thr = new Thread(new ThreadStart(uploader))
+			Thread thr = new Thread(uploader)
 			{
 				IsBackground = true
 			};

@@ -47,9 +47,7 @@ namespace BelbeRix {
         /// </summary>
         public static DateTime FromMilliseconds(long milliSec) {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var span = TimeSpan.FromMilliseconds(milliSec);
-            var answer = epoch.Add(span);
-            return answer;
+            return epoch.Add(TimeSpan.FromMilliseconds(milliSec));
         }
 
         public static long ToMilliseconds(DateTime dateTime) {
