@@ -59,8 +59,8 @@ namespace BelbeRix {
                     return (long) answer.TotalMilliseconds;
                 }
 
-                var epoch = dateTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                return (long) epoch.TotalMilliseconds;
+                var sinceEpoch = dateTime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                return (long) sinceEpoch.TotalMilliseconds;
             } catch (Exception e) {
                 LogManager.GetLogger(typeof(utils)).Error("Unable to process date? " + dateTime, e);
                 var answer = dateTime.ToUniversalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
